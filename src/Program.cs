@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -243,7 +244,8 @@ internal static class Program
         using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
         {
             store.Open(OpenFlags.ReadWrite);
-            foreach (var certificate in store.Certificates.Where(c => c.Subject == CertSubject))
+            foreach (var certificate in store.Certificates.Cast<X509Certificate2>()
+                         .Where(c => c.Subject == CertSubject).ToList())
                 store.Remove(certificate);
         }
 
@@ -396,7 +398,9 @@ internal static class Program
     // Windows Search (qui ne regarde que les dossiers Start Menu).
     private static void CreateShortcuts(string exePath, int port)
     {
-        var shellType = Type.GetTypeFromProgID("WScript.Shell");
+        Type? shellType;
+        try { shellType = Type.GetTypeFromProgID("WScript.Shell"); }
+        catch (NotImplementedException) { shellType = null; }   // Mono : pas de COM
         var shell = shellType is null ? null : Activator.CreateInstance(shellType);
         if (shellType is null || shell is null) return;
 
@@ -712,7 +716,7 @@ internal static class Program
     {
         using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
-        if (store.Certificates.Any(c => c.Thumbprint == certificate.Thumbprint))
+        if (store.Certificates.Cast<X509Certificate2>().Any(c => c.Thumbprint == certificate.Thumbprint))
         {
             Console.WriteLine("[OK] Certificat deja approuve");
             return;
